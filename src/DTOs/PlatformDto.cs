@@ -84,4 +84,49 @@ namespace CarePayrollFactoryAdmin
 
         public DateTime RepairedAtUtc { get; set; }
     }
+
+    public class CompanyTenancyDto
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = "";
+        public string AdminUsername { get; set; } = "";
+        public string VirtualAccountNumber { get; set; } = "";
+        public bool IsActive { get; set; }
+        public string PlanName { get; set; } = "";
+        public DateTime SubscriptionExpiryUtc { get; set; }
+        public bool SlaAgreed { get; set; }
+    }
+
+    public class SupportTicketDto
+    {
+        public int Id { get; set; }
+        public int CompanyId { get; set; }
+        public string CompanyName { get; set; } = "";
+        public string Subject { get; set; } = "";
+        public string Status { get; set; } = "";
+        public string Priority { get; set; } = "";
+        public List<SupportMessageDto>? Messages { get; set; }
+    }
+
+    public class SupportMessageDto
+    {
+        public int Id { get; set; }
+        public string SenderRole { get; set; } = "";
+        public string SenderName { get; set; } = "";
+        public string MessageText { get; set; } = "";
+        public DateTime SentAtUtc { get; set; }
+    }
+
+    public class EmailAuditReportResponseDto
+    {
+        public string ReportContentPreview { get; set; } = "";
+    }
+
+    public class AuditLogDto
+    {
+        public int Id { get; set; }
+        public string Action { get; set; } = "";
+        public string Details { get; set; } = "";
+        public DateTime TimestampUtc { get; set; }
+    }
 }

@@ -1076,7 +1076,7 @@ namespace CarePayrollFactoryAdmin
             {
                 bool newState = !_isAdminTwoFactorEnabled;
                 string url = _apiUrl.TrimEnd('/') + "/api/auth/2fa/toggle";
-                var content = new StringContent(JsonSerializer.Serialize(new { enabled = newState }), Encoding.UTF8, "application/json");
+                var content = new StringContent(JsonSerializer.Serialize(new Toggle2FARequest { Enable = newState }), Encoding.UTF8, "application/json");
                 var response = await Client.PostAsync(url, content);
                 if (response.IsSuccessStatusCode)
                 {
