@@ -115,6 +115,136 @@ app.MapPost("/api/auth/tenants/{id:int}/reset-admin-password", (int id, AdminRes
     return Done("Password set and sessions ended.");
 });
 
+// === TENANTS, PLANS, SLA AND BILLING ===
+const string RenewalType = "Subscription Renewal Inflow";
+Tenant? FindTenant(int id) => state.Tenants.FirstOrDefault(t => t.Id == id);
+SubscriptionPlanDto PlanOf(Tenant tenant) => state.Plans.First(p => p.Id == tenant.PlanId);
+CompanyTenancyDto ToDto(Tenant t) => new CompanyTenancyDto
+{
+    Id = t.Id, Name = t.Name, AdminUsername = t.AdminUsername, VirtualAccountNumber = t.VirtualAccountNumber, IsActive = t.IsActive,
+    PlanName = PlanOf(t).Name, SubscriptionExpiryUtc = t.SubscriptionExpiryUtc, SlaAgreed = t.SlaAgreed
+};
+IResult UnknownCompany() => Fail(404, "Unknown company.");
+
+app.MapGet("/api/sales/plans", () => state.Plans);
+
+app.MapGet("/api/sales/dashboard", () => new SalesDashboardDto
+{
+    TotalTenancies = state.Tenants.Count,
+    ActiveSubscriptions = state.Tenants.Count(t => t.SubscriptionExpiryUtc > DateTime.UtcNow),
+    ExpiredSubscriptions = state.Tenants.Count(t => t.SubscriptionExpiryUtc <= DateTime.UtcNow),
+    TotalRevenueNgn = state.Tenants.SelectMany(t => t.Transactions).Where(x => x.TransactionType == RenewalType).Sum(x => x.Amount)
+});
+
+app.MapGet("/api/sales/tenants", () => state.Tenants.Select(ToDto).ToList());
+
+app.MapPost("/api/sales/tenants/{id:int}/toggle-active", (int id) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    tenant.IsActive = !tenant.IsActive;
+    return Results.Ok(ToDto(tenant));
+});
+
+app.MapPost("/api/sales/tenants/register", (RegisterRequest req) =>
+{
+    string?[] compulsory = { req.Name, req.CompanyRegistrationNumber, req.ContactPerson, req.ContactPhone, req.ContactEmail, req.AdminUsername, req.AdminPassword };
+    if (compulsory.Any(string.IsNullOrWhiteSpace))
+        return Fail(400, "Company name, registration number, contact person, contact phone, contact email, admin username and admin password are compulsory.");
+    var plan = state.Plans.FirstOrDefault(p => p.Id == req.SubscriptionPlanId);
+    if (plan == null) return Fail(400, "Unknown subscription plan.");
+    if (state.Users.Any(u => string.Equals(u.Username, req.AdminUsername, StringComparison.OrdinalIgnoreCase)))
+        return Fail(400, $"The username '{req.AdminUsername}' is already taken.");
+
+    string account;
+    do account = PlatformState.RandomDigits(10); while (state.Tenants.Any(t => t.VirtualAccountNumber == account));
+    var tenant = new Tenant
+    {
+        Id = state.Tenants.Max(t => t.Id) + 1, Name = req.Name!, PlanId = plan.Id, SubscriptionExpiryUtc = DateTime.UtcNow.AddMonths(12),
+        VirtualAccountNumber = account, AdminUsername = req.AdminUsername!, RegistrationNumber = req.CompanyRegistrationNumber!,
+        TaxIdentificationNumber = req.TaxIdentificationNumber ?? "", CurrencyCode = req.CurrencyCode ?? "", Country = req.Country ?? "",
+        RegisteredAddress = req.RegisteredAddress ?? "", ContactPerson = req.ContactPerson!, ContactPhone = req.ContactPhone!, ContactEmail = req.ContactEmail!
+    };
+    state.Tenants.Add(tenant);
+    state.Users.Add(new PlatformUser
+    {
+        Username = req.AdminUsername!, Email = req.AdminEmail ?? req.ContactEmail!, Password = req.AdminPassword!, Role = "EmployerAdmin", CompanyId = tenant.Id, TwoFactorEnabled = true
+    });
+    state.Audit(tenant, "Tenant Registered", $"{tenant.Name} onboarded on the {plan.Name} plan with virtual account {account}; admin {tenant.AdminUsername}.");
+    return Results.Ok(ToDto(tenant));
+});
+
+app.MapGet("/api/sales/sla/{id:int}", (int id) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    return Results.Ok(new SlaContractDto
+    {
+        AgreementText = tenant.SlaText ?? $"SERVICE LEVEL AGREEMENT\n\nBetween CarePayroll and {tenant.Name}, on the {PlanOf(tenant).Name} plan.\n\n" +
+            "1. CarePayroll computes payroll, PAYE and pension deductions and sends salaries over NIP on the dates the employer sets.\n" +
+            "2. The platform is available 99.5% of each month; support tickets are answered within one business day.\n" +
+            $"3. The subscription runs until {tenant.SubscriptionExpiryUtc:yyyy-MM-dd} and is renewed on payment."
+    });
+});
+
+app.MapPost("/api/sales/sla/{id:int}/save-draft", (int id, SlaRequest req) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    tenant.SlaText = req.AgreementText ?? "";
+    state.Audit(tenant, "SLA Draft Saved", $"SLA draft of {tenant.SlaText.Length} characters saved.");
+    return Done("SLA draft saved.");
+});
+
+app.MapPost("/api/sales/sla/{id:int}/agree", (int id, SlaRequest req) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    tenant.SlaText = req.AgreementText ?? "";
+    tenant.SlaAgreed = true;
+    tenant.SlaAgreedBy = req.EmployerName ?? "";
+    tenant.SlaAgreedAtUtc = DateTime.UtcNow;
+    state.Audit(tenant, "SLA Agreed", $"SLA agreed by {tenant.SlaAgreedBy} at {tenant.SlaAgreedAtUtc:yyyy-MM-dd HH:mm} UTC.");
+    return Done("SLA agreed.");
+});
+
+app.MapGet("/api/sales/audit/{id:int}", (int id) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    return Results.Ok(tenant.AuditLogs.OrderByDescending(a => a.Id).ToList());
+});
+
+app.MapPost("/api/sales/tenants/{id:int}/renew", (int id, RenewRequest req) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    var plan = state.Plans.FirstOrDefault(p => p.Id == req.NewPlanId);
+    if (plan == null) return Fail(400, "Unknown subscription plan.");
+
+    var now = DateTime.UtcNow;
+    tenant.PlanId = plan.Id;
+    tenant.SubscriptionExpiryUtc = (tenant.SubscriptionExpiryUtc > now ? tenant.SubscriptionExpiryUtc : now).AddMonths(req.Months);
+    var payment = state.AddTransaction(tenant, RenewalType, "Inflow", plan.EffectivePrice * req.Months / 12, tenant.Name, "Providus Bank",
+        tenant.VirtualAccountNumber, $"{plan.Name} subscription, {req.Months} months", "Successful", now);
+    state.Audit(tenant, "Subscription Renewed", $"Renewed on {plan.Name} for {req.Months} months: NGN {payment.Amount:N2} received ({payment.TransactionReference}); expires {tenant.SubscriptionExpiryUtc:yyyy-MM-dd}.");
+    return Results.Ok(ToDto(tenant));
+});
+
+app.MapPost("/api/sales/tenants/{id:int}/mail-invoice", (int id) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    var payment = tenant.Transactions.Where(x => x.TransactionType == RenewalType).OrderByDescending(x => x.TimestampUtc).FirstOrDefault();
+    PlatformState.Mail(tenant.ContactEmail, "CarePayroll invoice & receipt - " + tenant.Name,
+        $"Invoice & receipt for {tenant.Name} (ID {tenant.Id})\n" +
+        $"Plan: {PlanOf(tenant).Name}, NGN {PlanOf(tenant).EffectivePrice:N2} / year\n" +
+        "Last payment: " + (payment == null ? "none recorded" : $"NGN {payment.Amount:N2} on {payment.TimestampUtc:yyyy-MM-dd}, reference {payment.TransactionReference}") + "\n" +
+        $"Subscription expires: {tenant.SubscriptionExpiryUtc:yyyy-MM-dd}");
+    state.Audit(tenant, "Invoice Mailed", "Invoice & receipt mailed to " + tenant.ContactEmail + ".");
+    return Done("Invoice & receipt mailed to " + tenant.ContactEmail + ".");
+});
+
 app.Run();
 
 record LoginRequest(string? Username, string? Password);
@@ -124,3 +254,8 @@ record ForgotRequest(string? Username);
 record ResetRequest(string? Username, string? Otp, string? NewPassword);
 record ChangePasswordRequest(string? CurrentPassword, string? NewPassword);
 record AdminResetRequest(string? AdminUsername, string? NewPassword);
+record RegisterRequest(string? Name, int SubscriptionPlanId, string? CompanyRegistrationNumber, string? TaxIdentificationNumber, string? CurrencyCode,
+    string? Country, string? RegisteredAddress, string? ContactPerson, string? ContactPhone, string? ContactEmail, string? AdminUsername,
+    string? AdminPassword, string? AdminEmail);
+record SlaRequest(string? AgreementText, string? EmployerName);
+record RenewRequest(int NewPlanId, int Months);
