@@ -602,8 +602,8 @@ namespace CarePayrollFactoryAdmin
                     lstTickets.ItemsSource = _tickets;
                     txtOpenTicketsCount.Text = _tickets.Count(t => t.Status == "Open" || t.Status == "In_Progress").ToString();
 
-                    if (_tickets.Count > 0 && _selectedTicket == null)
-                        lstTickets.SelectedIndex = 0;
+                    if (_tickets.Count > 0)
+                        lstTickets.SelectedItem = _tickets.FirstOrDefault(t => t.Id == _selectedTicket?.Id) ?? _tickets[0];
                 }
             }
             catch { }

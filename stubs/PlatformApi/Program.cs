@@ -125,6 +125,12 @@ CompanyTenancyDto ToDto(Tenant t) => new CompanyTenancyDto
     PlanName = PlanOf(t).Name, SubscriptionExpiryUtc = t.SubscriptionExpiryUtc, SlaAgreed = t.SlaAgreed
 };
 IResult UnknownCompany() => Fail(404, "Unknown company.");
+string NewAccountNumber()
+{
+    string account;
+    do account = PlatformState.RandomDigits(10); while (state.Tenants.Any(t => t.VirtualAccountNumber == account));
+    return account;
+}
 
 app.MapGet("/api/sales/plans", () => state.Plans);
 
@@ -156,8 +162,7 @@ app.MapPost("/api/sales/tenants/register", (RegisterRequest req) =>
     if (state.Users.Any(u => string.Equals(u.Username, req.AdminUsername, StringComparison.OrdinalIgnoreCase)))
         return Fail(400, $"The username '{req.AdminUsername}' is already taken.");
 
-    string account;
-    do account = PlatformState.RandomDigits(10); while (state.Tenants.Any(t => t.VirtualAccountNumber == account));
+    string account = NewAccountNumber();
     var tenant = new Tenant
     {
         Id = state.Tenants.Max(t => t.Id) + 1, Name = req.Name!, PlanId = plan.Id, SubscriptionExpiryUtc = DateTime.UtcNow.AddMonths(12),
@@ -245,6 +250,118 @@ app.MapPost("/api/sales/tenants/{id:int}/mail-invoice", (int id) =>
     return Done("Invoice & receipt mailed to " + tenant.ContactEmail + ".");
 });
 
+// === TRANSACTIONS, DIAGNOSTICS, SUPPORT AND REPORTS ===
+var nipBankCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+{
+    ["Access Bank"] = "000014", ["GTBank"] = "000013", ["Zenith Bank"] = "000015", ["First Bank"] = "000016", ["UBA"] = "000004"
+};
+string[] ticketStatuses = { "Open", "In_Progress", "Resolved" };
+bool IsStuck(GlobalTraceItemDto x) => x.Status == "Pending" && x.TimestampUtc < DateTime.UtcNow.AddMinutes(-30);
+
+TenantDiagnosticReportDto Inspect(Tenant t)
+{
+    decimal ledger = t.LedgerEntries.Sum();
+    var report = new TenantDiagnosticReportDto
+    {
+        CompanyId = t.Id, CompanyName = t.Name, IsActive = t.IsActive, WalletBalance = t.WalletBalance, VirtualAccountNumber = t.VirtualAccountNumber,
+        CalculatedWalletLedgerTotal = ledger, WalletVariance = t.WalletBalance - ledger, TotalEmployees = t.Employees.Count,
+        EmployeesMissingBankCode = t.Employees.Count(e => e.BankCode == ""), TotalPayrollBatches = t.PayrollBatches.Count,
+        PendingStuckTransactions = t.Transactions.Count(IsStuck), FailedTransactionsCount = t.Transactions.Count(x => x.Status == "Failed"),
+        DiagnosticTimestampUtc = DateTime.UtcNow
+    };
+    void Found(bool problem, string issue, string action)
+    {
+        if (!problem) return;
+        report.DetectedIssues.Add(issue);
+        report.RecommendedActions.Add(action);
+    }
+    Found(report.WalletVariance != 0, $"Wallet balance differs from its ledger total by NGN {report.WalletVariance:N2}.", "Run auto-repair to resync the wallet to its ledger total.");
+    Found(report.EmployeesMissingBankCode > 0, $"{report.EmployeesMissingBankCode} employee(s) have no NIP bank code.", "Run auto-repair to map bank codes from bank names; set the others in the employee records.");
+    Found(report.PendingStuckTransactions > 0, $"{report.PendingStuckTransactions} payment instruction(s) pending for over 30 minutes.", "Run auto-repair to reconcile the stuck payment instructions.");
+    Found(report.FailedTransactionsCount > 0, $"{report.FailedTransactionsCount} failed transaction(s).", "Review the failed transactions in the Transaction Tracer and pay them again once the beneficiary details are right.");
+    Found(t.VirtualAccountNumber == "", "No dedicated virtual account.", "Run auto-repair to provision a virtual account.");
+    Found(!t.IsActive, "The tenant is suspended.", "Reactivate the tenant on Manage Tenants once its account is in good standing.");
+    return report;
+}
+
+app.MapGet("/api/platform/transactions/trace", () =>
+    state.Tenants.SelectMany(t => t.Transactions).OrderByDescending(x => x.TimestampUtc).ToList());
+
+app.MapPost("/api/platform/diagnostics/inspect/{id:int}", (int id) =>
+{
+    var tenant = FindTenant(id);
+    return tenant == null ? UnknownCompany() : Results.Ok(Inspect(tenant));
+});
+
+app.MapPost("/api/platform/diagnostics/repair/{id:int}", (int id) =>
+{
+    var tenant = FindTenant(id);
+    if (tenant == null) return UnknownCompany();
+    var result = new TenantRepairResultDto { CompanyId = id, Success = true, RepairedAtUtc = DateTime.UtcNow };
+    foreach (var employee in tenant.Employees.Where(e => e.BankCode == "" && nipBankCodes.ContainsKey(e.BankName)))
+    {
+        employee.BankCode = nipBankCodes[employee.BankName];
+        result.BankCodesRepaired++;
+    }
+    foreach (var stuck in tenant.Transactions.Where(IsStuck).ToList())
+    {
+        stuck.Status = "Successful";
+        stuck.ResponseCode = "00";
+        result.StuckTransactionsReconciled++;
+    }
+    decimal ledger = tenant.LedgerEntries.Sum();
+    result.WalletResynced = tenant.WalletBalance != ledger;
+    tenant.WalletBalance = ledger;
+    bool provisioned = tenant.VirtualAccountNumber == "";
+    if (provisioned) tenant.VirtualAccountNumber = NewAccountNumber();
+    result.SummaryMessage = $"{tenant.Name}: {result.BankCodesRepaired} bank code(s) mapped, {result.StuckTransactionsReconciled} stuck transaction(s) reconciled, " +
+        (result.WalletResynced ? "wallet resynced to its ledger total" : "wallet already matched its ledger") + (provisioned ? ", virtual account provisioned." : ".");
+    return Results.Ok(result);
+});
+
+app.MapGet("/api/platform/support/tickets", () => state.Tickets);
+
+app.MapPost("/api/platform/support/tickets/{id:int}/reply", (int id, ReplyRequest req) =>
+{
+    var ticket = state.Tickets.FirstOrDefault(t => t.Id == id);
+    if (ticket == null) return Fail(404, "Unknown ticket.");
+    if (string.IsNullOrWhiteSpace(req.Message)) return Fail(400, "The message is empty.");
+    var message = new SupportMessageDto
+    {
+        Id = state.NextMessageId++, SenderRole = req.SenderRole ?? "", SenderName = req.SenderName ?? "", MessageText = req.Message, SentAtUtc = DateTime.UtcNow
+    };
+    (ticket.Messages ??= new()).Add(message);
+    return Results.Ok(message);
+});
+
+app.MapPost("/api/platform/support/tickets/{id:int}/status", (int id, StatusRequest req) =>
+{
+    var ticket = state.Tickets.FirstOrDefault(t => t.Id == id);
+    if (ticket == null) return Fail(404, "Unknown ticket.");
+    if (!ticketStatuses.Contains(req.Status)) return Fail(400, "Status must be Open, In_Progress or Resolved.");
+    ticket.Status = req.Status!;
+    return Done("Ticket " + ticket.Status + ".");
+});
+
+app.MapPost("/api/platform/reports/email-audit", (EmailAuditRequest req) =>
+{
+    var tenant = FindTenant(req.CompanyId);
+    if (tenant == null) return UnknownCompany();
+    var report = Inspect(tenant);
+    var text = new System.Text.StringBuilder();
+    text.AppendLine($"CAREPAYROLL SETTLEMENT & AUDIT REPORT - {tenant.Name} (ID: {tenant.Id})");
+    text.AppendLine($"Compiled: {report.DiagnosticTimestampUtc:yyyy-MM-dd HH:mm} UTC | Support case: {(string.IsNullOrWhiteSpace(req.SupportCaseNumber) ? "none" : req.SupportCaseNumber)}");
+    text.AppendLine($"Dedicated virtual account: {tenant.VirtualAccountNumber}");
+    text.AppendLine($"Wallet balance: NGN {report.WalletBalance:N2} | Ledger total: NGN {report.CalculatedWalletLedgerTotal:N2} | Variance: NGN {report.WalletVariance:N2}");
+    var missing = tenant.Employees.Where(e => e.BankCode == "").Select(e => $"{e.FullName} ({e.BankName})").ToList();
+    text.AppendLine($"Employees without bank codes ({missing.Count}): {(missing.Count == 0 ? "none" : string.Join(", ", missing))}");
+    text.AppendLine("Latest transactions:");
+    foreach (var x in tenant.Transactions.OrderByDescending(x => x.TimestampUtc).Take(5))
+        text.AppendLine($"  {x.TimestampUtc:yyyy-MM-dd HH:mm} {x.TransactionType} {x.Direction} NGN {x.Amount:N2} {x.Status} ({x.ResponseCode}) ref {x.TransactionReference} - {x.CounterpartyName}");
+    PlatformState.Mail(req.EmailRecipient ?? "", req.Subject ?? "", text.ToString());
+    return Results.Ok(new EmailAuditReportResponseDto { ReportContentPreview = text.ToString() });
+});
+
 app.Run();
 
 record LoginRequest(string? Username, string? Password);
@@ -259,3 +376,6 @@ record RegisterRequest(string? Name, int SubscriptionPlanId, string? CompanyRegi
     string? AdminPassword, string? AdminEmail);
 record SlaRequest(string? AgreementText, string? EmployerName);
 record RenewRequest(int NewPlanId, int Months);
+record ReplyRequest(string? Message, string? SenderRole, string? SenderName);
+record StatusRequest(string? Status);
+record EmailAuditRequest(int CompanyId, string? EmailRecipient, string? Subject, string? SupportCaseNumber);
