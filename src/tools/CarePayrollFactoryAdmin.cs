@@ -904,8 +904,10 @@ namespace CarePayrollFactoryAdmin
                     var payload = new { agreementText = txtSlaBody.Text };
                     string url = $"{_apiUrl.TrimEnd('/')}/api/sales/sla/{c.Id}/save-draft";
                     var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-                    await Client.PostAsync(url, content);
-                    MessageBox.Show("SLA draft saved.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                    var response = await Client.PostAsync(url, content);
+                    if (response.IsSuccessStatusCode)
+                        MessageBox.Show("SLA draft saved.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+                    else { MessageBox.Show($"SLA draft was not saved (status {response.StatusCode}).", "Error", MessageBoxButton.OK, MessageBoxImage.Warning); }
                 }
                 catch { }
             }
@@ -920,9 +922,13 @@ namespace CarePayrollFactoryAdmin
                     var payload = new { agreementText = txtSlaBody.Text, employerName = "SuperAdmin" };
                     string url = $"{_apiUrl.TrimEnd('/')}/api/sales/sla/{c.Id}/agree";
                     var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-                    await Client.PostAsync(url, content);
-                    MessageBox.Show("SLA agreed and committed digitally.", "SLA Committed", MessageBoxButton.OK, MessageBoxImage.Information);
-                    await RefreshCompanies();
+                    var response = await Client.PostAsync(url, content);
+                    if (response.IsSuccessStatusCode)
+                    {
+                        MessageBox.Show("SLA agreed and committed digitally.", "SLA Committed", MessageBoxButton.OK, MessageBoxImage.Information);
+                        await RefreshCompanies();
+                    }
+                    else { MessageBox.Show($"SLA was not agreed (status {response.StatusCode}).", "Error", MessageBoxButton.OK, MessageBoxImage.Warning); }
                 }
                 catch { }
             }
